@@ -116,13 +116,20 @@ namespace MessageHelper
             foreach (Control c in dockP.Controls)
             {
                 // The container is found by type-name text, and the first match wins. When none is
-                // found, the SuspendLayout call below runs before the null check that creates a
-                // container.
+                // found, one is created and added before its first use.
                 if (c.GetType().FullName.Contains("ControlContainer"))
                 {
                     _ControlContainer = (ControlContainer)c;
                     break;
                 }
+            }
+            //
+            // _ControlContainer
+            // 
+            if (_ControlContainer == null)
+            {
+                _ControlContainer = new ControlContainer();
+                dockP.Controls.Add(_ControlContainer);
             }
             dockP.SuspendLayout();
             _ControlContainer.SuspendLayout();
@@ -374,14 +381,6 @@ namespace MessageHelper
             this.richText_M.KeyDown += new System.Windows.Forms.KeyEventHandler(this.richText_M_KeyDown);
             this.richText_M.Click += new EventHandler(DoReadReceipt);
             #endregion
-            //
-            // _ControlContainer
-            // 
-            if (_ControlContainer == null)
-            {
-                _ControlContainer = new ControlContainer();
-                dockP.Controls.Add(_ControlContainer);
-            }
             _ControlContainer.Controls.Add(_gcM);
             _ControlContainer.Controls.Add(_sp);
             _ControlContainer.Controls.Add(_gcN);
