@@ -1203,18 +1203,16 @@ namespace MessageHelper
             #region <判断有没有上一条记录>
             List<E_MessageInfo> lst = this._Msgs.FindAll(m1 => { return msg.M_Type == m1.M_Type && msg.M_TopicID == m1.M_TopicID; });
             lst.Sort(new MsgComparer());
-            // The time label is left out when the previous message in the topic has the same
-            // minute value. The date part is dropped when both fall on the same day: Substring(9)
-            // turns "yy-MM-dd HH:mm" into "HH:mm".
+            // The time label is left out when the previous message in the topic falls in the same
+            // minute (date, hour and minute). The date part is dropped when both fall on the same
+            // day: Substring(9) turns "yy-MM-dd HH:mm" into "HH:mm".
             int _msgIndex = lst.IndexOf(msg);
             if (_msgIndex > 0)
             {
                 E_MessageInfo preMsg = lst[_msgIndex - 1];
                 if (preMsg.M_Date != null)
                 {
-                    // Only the minute fields are compared, so 10:05 and 11:05 on the same day also
-                    // share one label.
-                    if (preMsg.M_Date.Value.Minute == msg.M_Date.Value.Minute)
+                    if (preMsg.M_Date.Value.ToString(forma) == msg.M_Date.Value.ToString(forma))
                         bAddTimer = false;
                     if (preMsg.M_Date.Value.Date == msg.M_Date.Value.Date)
                         forma = forma.Substring(9);
