@@ -6,10 +6,13 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DevExpress.XtraBars.Docking;
+using DevExpress.XtraTab;
 using MessageHelper;
+using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -36,7 +39,7 @@ namespace MessageHelper.Tests
             Helper.UserIdName = user;
             Helper.DoMsgInterval = 100;
             Helper.TempPath = Path.Combine(Path.GetTempPath(), "mh-tests", Guid.NewGuid().ToString()) + Path.DirectorySeparatorChar;
-            Helper.Log = s => { lock (Logs) Logs.Add(s); };
+            Helper.Log = s => { lock (Logs) Logs.Add(s); if (Environment.GetEnvironmentVariable("MH_DEBUG") != null) Console.Error.WriteLine(user + ": " + s); };
             Form.Show();
         }
 
@@ -51,10 +54,31 @@ namespace MessageHelper.Tests
         public IEnumerable<Control> All() { return All(Dock); }
         public Control Find(string name) { return All().FirstOrDefault(c => c.Name == name); }
         public T Find<T>(string name) where T : Control { return (T)Find(name); }
+        public List<Control> Named(string prefix) { return All().Where(c => c.Name.StartsWith(prefix)).ToList(); }
+        public XtraTabControl Tabs { get { return Find<XtraTabControl>("tabControl_M"); } }
+        public Button Button(string name) { return Find<Button>(name); }
+        /// <summary>The + button: the second button named b_Qry_M.</summary>
+        public Button NewButton { get { return (Button)All().Last(c => c.Name == "b_Qry_M"); } }
+
+        /// <summary>Starts a conversation on the waybill with the + button.</summary>
+        public void StartConversation(string wb)
+        {
+            Find("t_Qry_M").Text = wb;
+            Pump(() => NewButton.Enabled);
+            NewButton.PerformClick();
+            Assert.True(Pump(() => Tabs.TabPages.Count == 1));
+        }
+        public void Type(string text, Keys key)
+        {
+            Find("richText_M").Text = text;
+            if (key == Keys.None) Button("btn_SendMsg").PerformClick();
+            else Raise(Find("richText_M"), "OnKeyDown", new KeyEventArgs(key));
+        }
 
         public void Dispose()
         {
             Helper.StopMsg();
+            Pump(() => false, 300);
             Form.Close();
             Form.Dispose();
         }
@@ -69,6 +93,62 @@ namespace MessageHelper.Tests
                 Thread.Sleep(20);
             }
             return condition();
+        }
+
+        /// <summary>Raises a control's event as a user's click or key does.</summary>
+        public static void Raise(Control c, string method, EventArgs e)
+        {
+            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
+        }
+
+        /// <summary>Runs act, answers the modal form it opens (closes it by default); returns a message box's text.</summary>
+        public static string OnModal(Action act, Action<Form> answer = null)
+        {
+            string text = null;
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
+                if (f == null) return;
+                t.Stop();
+                FieldInfo fi = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                text = fi == null ? "" : (string)fi.GetValue(f);
+                if (answer != null) answer(f);
+                else if (f.InvokeRequired) f.BeginInvoke(new Action(f.Close));
+                else f.Close();
+            };
+            t.Start();
+            act();
+            Pump(() => text != null, 5000);
+            t.Stop();
+            return text;
+        }
+
+        public static E_MessageInfo Msg(string type, string from, string to, string topic, string wb, DateTime date, string content = "hello")
+        {
+            return new E_MessageInfo
+            {
+                M_Type = type, M_Sender = from, M_Receiver = to, M_TopicID = topic, M_TopicID2 = Guid.NewGuid().ToString(),
+                M_TopicTitle = "title", ParentKey = wb, M_Content = content, M_ContentType = "T", M_Date = date, M_RcvState = 0
+            };
+        }
+        /// <summary>Posts a message to the server as another program does; with a file, as multipart.</summary>
+        public static int Post(MsgServer.MsgServer server, E_MessageInfo msg, string file = null)
+        {
+            using (WebClient wc = new WebClient())
+            {
+                string url = server.Url + "NewMessage?" + msg.ToKeyValue();
+                byte[] reply = file == null ? wc.UploadData(url, new byte[0]) : wc.UploadFile(url, file);
+                return JsonConvert.DeserializeObject<RequestResult<int>>(Encoding.UTF8.GetString(reply)).data;
+            }
+        }
+        public static List<E_MessageInfo> Query(MsgServer.MsgServer server, string query)
+        {
+            using (WebClient wc = new WebClient())
+            {
+                wc.Encoding = Encoding.UTF8;
+                return JsonConvert.DeserializeObject<RequestResult<List<E_MessageInfo>>>(wc.DownloadString(server.Url + "GetMsgsJson?" + query)).data;
+            }
         }
 
         public static MsgServer.MsgServer StartServer()
