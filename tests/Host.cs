@@ -159,6 +159,9 @@ namespace MessageHelper.Tests
             l.Stop();
             MsgServer.MsgServer server = new MsgServer.MsgServer(port, new Dictionary<string, string> { { "WB1001", "alice" } });
             server.Start();
+            // One request before the helpers' concurrent ones: Mono's first requests to a new
+            // service point, made at once from several threads, may never connect.
+            Query(server, "M_Type=none");
             return server;
         }
     }

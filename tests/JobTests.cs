@@ -315,7 +315,9 @@ namespace MessageHelper.Tests
         {
             Host alice = Open("alice");
             alice.Helper.StopMsg();
-            Post(server, Msg("N", "ops", "alice", "n1", "WB1001", now));
+            Post(server, Msg("NI", "ops", "alice", "n1", "WB1001", now));
+            alice.Find("t_Qry_N").Text = "WB1001";
+            alice.Button("b_Qry_N").PerformClick();
             Pump(() => false, 1500);
             Assert.Null(alice.Find("groupControl_1"));
         }
