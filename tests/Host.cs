@@ -39,7 +39,7 @@ namespace MessageHelper.Tests
             Helper.UserIdName = user;
             Helper.DoMsgInterval = 100;
             Helper.TempPath = Path.Combine(Path.GetTempPath(), "mh-tests", Guid.NewGuid().ToString()) + Path.DirectorySeparatorChar;
-            Helper.Log = s => { lock (Logs) Logs.Add(s); if (Environment.GetEnvironmentVariable("MH_DEBUG") != null) Console.Error.WriteLine(user + ": " + s); };
+            Helper.Log = s => { lock (Logs) Logs.Add(s); };
             Form.Show();
         }
 
