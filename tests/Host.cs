@@ -133,13 +133,13 @@ namespace MessageHelper.Tests
             };
         }
         /// <summary>Posts a message to the server as another program does; with a file, as multipart.</summary>
-        public static int Post(MsgServer.MsgServer server, E_MessageInfo msg, string file = null)
+        public static void Post(MsgServer.MsgServer server, E_MessageInfo msg, string file = null)
         {
             using (WebClient wc = new WebClient())
             {
                 string url = server.Url + "NewMessage?" + msg.ToKeyValue();
-                byte[] reply = file == null ? wc.UploadData(url, new byte[0]) : wc.UploadFile(url, file);
-                return JsonConvert.DeserializeObject<RequestResult<int>>(Encoding.UTF8.GetString(reply)).data;
+                if (file == null) wc.UploadData(url, new byte[0]);
+                else wc.UploadFile(url, file);
             }
         }
         public static List<E_MessageInfo> Query(MsgServer.MsgServer server, string query)

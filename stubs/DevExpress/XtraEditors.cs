@@ -15,7 +15,7 @@ namespace DevExpress.XtraEditors
     {
         public GroupControl()
         {
-            AppearanceCaption = new CaptionAppearance(this);
+            AppearanceCaption = new CaptionAppearance();
             Padding = new Padding(2, 22, 2, 2);
             BorderStyle = BorderStyle.FixedSingle;
         }
@@ -30,26 +30,13 @@ namespace DevExpress.XtraEditors
 
         public class CaptionAppearance
         {
-            private readonly Control owner;
-            private Color foreColor;
-            internal CaptionAppearance(Control owner) { this.owner = owner; Options = new CaptionOptions(owner); }
+            internal CaptionAppearance() { Options = new CaptionOptions(); }
             public CaptionOptions Options { get; private set; }
-            public Color ForeColor
-            {
-                get { return foreColor; }
-                set { foreColor = value; owner.Invalidate(); }
-            }
+            public Color ForeColor { get; set; }
         }
         public class CaptionOptions
         {
-            private readonly Control owner;
-            private bool useForeColor;
-            internal CaptionOptions(Control owner) { this.owner = owner; }
-            public bool UseForeColor
-            {
-                get { return useForeColor; }
-                set { useForeColor = value; owner.Invalidate(); }
-            }
+            public bool UseForeColor { get; set; }
         }
     }
 

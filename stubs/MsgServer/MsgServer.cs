@@ -82,7 +82,7 @@ namespace MsgServer
                     break;
                 case "GetNewMsgsJson":
                 case "GetMsgsJson":
-                    data = Find(q).ToList();
+                    data = Find(q);
                     break;
                 case "GetMsgsState":
                     data = Find(q).Select(m => m.ID).DefaultIfEmpty(0).Max();
@@ -132,7 +132,7 @@ namespace MsgServer
         /// <summary>
         /// The messages that match every filter given; ID asks for newer ones, M_RcvState 2 means any.
         /// </summary>
-        private IEnumerable<E_MessageInfo> Find(Dictionary<string, string> q)
+        private List<E_MessageInfo> Find(Dictionary<string, string> q)
         {
             string v;
             return _msgs.Where(m =>
