@@ -267,16 +267,25 @@ namespace MessageHelper.Tests
         [Fact]
         public void Close_RemovesTheTabAndDropsItsMessages()
         {
-            Post(server, Msg("M", "bob", "alice", "t1", "WB1001", now));
+            Post(server, Msg("M", "bob", "carol", "t2", "WB1001", now));
+            Post(server, Msg("M", "bob", "alice", "t1", "WB1001", now.AddSeconds(1)));
             Host alice = Open("alice", false);
             alice.Find("t_Qry_M").Text = "WB1001";
             alice.Button("b_Qry_M").PerformClick();
-            Assert.True(Pump(() => alice.Find("gc_SendMsg").Text != ""));
+            Assert.True(Pump(() => alice.Tabs.TabPages.Count == 2 && alice.Find("gc_SendMsg").Text != ""));
 
+            alice.Tabs.SelectedTabPage = alice.Tabs.TabPages[0];
+            Assert.Equal("xtraTabPage_t2", alice.Tabs.SelectedTabPage.Name);
             alice.Button("btn_Close").PerformClick();
-            Assert.Equal(0, alice.Tabs.TabPages.Count);
+            Assert.Equal(1, alice.Tabs.TabPages.Count);
+            Assert.Equal("bob(不在线) <=> alice(在线)", alice.Find("gc_SendMsg").Text);
+            Assert.True(alice.Button("btn_SendMsg").Enabled);
             alice.Button("b_Qry_M").PerformClick();
-            Assert.True(Pump(() => alice.Named("textBox_Content_L").Count == 1));
+            Assert.True(Pump(() => alice.Named("textBox_Content_L").Count == 2));
+            alice.Tabs.SelectedTabPage = alice.Find<XtraTabPage>("xtraTabPage_t2");
+            alice.Button("btn_Close").PerformClick();
+            alice.Button("btn_Close").PerformClick();
+            Assert.False(alice.Tabs.Visible || alice.Find("gc_SendMsg").Visible);
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace DevExpress.XtraTab
 
     public class XtraTabControl : TabControl
     {
-        public XtraTabControl() { TabPages = new XtraTabPageCollection(base.TabPages); }
+        public XtraTabControl() { TabPages = new XtraTabPageCollection(this, base.TabPages); }
         public new XtraTabPageCollection TabPages { get; private set; }
         public XtraTabPage SelectedTabPage
         {
@@ -25,21 +25,30 @@ namespace DevExpress.XtraTab
             set { SelectedTab = value; }
         }
         public event EventHandler<TabPageChangedEventArgs> SelectedPageChanged;
+        private XtraTabPage reportedPage;
         protected override void OnSelectedIndexChanged(EventArgs e)
         {
             base.OnSelectedIndexChanged(e);
-            if (SelectedPageChanged != null) SelectedPageChanged(this, new TabPageChangedEventArgs(SelectedTabPage));
+            ReportSelectedPage();
+        }
+        /// <summary>Raises SelectedPageChanged when the selected page is not the one last reported.</summary>
+        private void ReportSelectedPage()
+        {
+            if (reportedPage == SelectedTabPage) return;
+            reportedPage = SelectedTabPage;
+            if (SelectedPageChanged != null) SelectedPageChanged(this, new TabPageChangedEventArgs(reportedPage));
         }
 
         public class XtraTabPageCollection : IEnumerable<XtraTabPage>
         {
+            private readonly XtraTabControl owner;
             private readonly TabPageCollection pages;
-            internal XtraTabPageCollection(TabPageCollection pages) { this.pages = pages; }
+            internal XtraTabPageCollection(XtraTabControl owner, TabPageCollection pages) { this.owner = owner; this.pages = pages; }
             public XtraTabPage this[int index] { get { return (XtraTabPage)pages[index]; } }
             public int Count { get { return pages.Count; } }
             public void Add(XtraTabPage page) { pages.Add(page); }
-            public void Remove(XtraTabPage page) { pages.Remove(page); }
-            public void RemoveAt(int index) { pages.RemoveAt(index); }
+            public void Remove(XtraTabPage page) { pages.Remove(page); owner.ReportSelectedPage(); }
+            public void RemoveAt(int index) { pages.RemoveAt(index); owner.ReportSelectedPage(); }
             public IEnumerator<XtraTabPage> GetEnumerator()
             {
                 foreach (TabPage page in pages) yield return (XtraTabPage)page;
