@@ -60,6 +60,12 @@ namespace MessageHelper.Tests
         /// <summary>The + button: the second button named b_Qry_M.</summary>
         public Button NewButton { get { return (Button)All().Last(c => c.Name == "b_Qry_M"); } }
 
+        /// <summary>Looks the waybill up with the lower search button.</summary>
+        public void Lookup(string wb)
+        {
+            Find("t_Qry_M").Text = wb;
+            Button("b_Qry_M").PerformClick();
+        }
         /// <summary>Starts a conversation on the waybill with the + button.</summary>
         public void StartConversation(string wb)
         {

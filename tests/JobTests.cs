@@ -116,8 +116,7 @@ namespace MessageHelper.Tests
             Host carol = Open("carol", false);
             Assert.Equal("请先填写运单号。", OnModal(() => carol.Button("b_Qry_M").PerformClick()));
 
-            carol.Find("t_Qry_M").Text = "WB1001";
-            carol.Button("b_Qry_M").PerformClick();
+            carol.Lookup("WB1001");
             Assert.True(Pump(() => carol.Find("textBox_Content_L" + m2.M_TopicID2) != null));
             Assert.Equal("from alice", carol.Find("textBox_Content_L" + m1.M_TopicID2).Text);
             Assert.Equal(1, carol.Tabs.TabPages.Count);
@@ -254,8 +253,7 @@ namespace MessageHelper.Tests
         {
             Post(server, Msg("M", "bob", "alice", "t1", "WB1001", now));
             Host carol = Open("carol");
-            carol.Find("t_Qry_M").Text = "WB1001";
-            carol.Button("b_Qry_M").PerformClick();
+            carol.Lookup("WB1001");
             Assert.True(Pump(() => carol.Named("textBox_Content_L").Count == 1 && !carol.Button("btn_SendMsg").Enabled));
             Assert.False(carol.Find("richText_M").Enabled);
             Assert.True(carol.Button("btn_Close").Enabled);
@@ -270,8 +268,7 @@ namespace MessageHelper.Tests
             Post(server, Msg("M", "bob", "carol", "t2", "WB1001", now));
             Post(server, Msg("M", "bob", "alice", "t1", "WB1001", now.AddSeconds(1)));
             Host alice = Open("alice", false);
-            alice.Find("t_Qry_M").Text = "WB1001";
-            alice.Button("b_Qry_M").PerformClick();
+            alice.Lookup("WB1001");
             Assert.True(Pump(() => alice.Tabs.TabPages.Count == 2 && alice.Find("gc_SendMsg").Text != ""));
 
             alice.Tabs.SelectedTabPage = alice.Tabs.TabPages[0];
@@ -294,8 +291,7 @@ namespace MessageHelper.Tests
             Post(server, Msg("M", "bob", "alice", "t1", "WB1001", now));
             Post(server, Msg("M", "bob", "carol", "t2", "WB1001", now.AddSeconds(1)));
             Host alice = Open("alice", false);
-            alice.Find("t_Qry_M").Text = "WB1001";
-            alice.Button("b_Qry_M").PerformClick();
+            alice.Lookup("WB1001");
             Assert.True(Pump(() => alice.Tabs.TabPages.Count == 2 && alice.Find("gc_SendMsg").Text != ""));
 
             alice.Tabs.SelectedTabPage = alice.Find<XtraTabPage>("xtraTabPage_t1");
@@ -359,8 +355,7 @@ namespace MessageHelper.Tests
         {
             for (int i = 0; i < 7; i++) Post(server, Msg("M", "bob", "alice", "t" + i, "WB1001", now.AddSeconds(i)));
             Host alice = Open("alice", false);
-            alice.Find("t_Qry_M").Text = "WB1001";
-            alice.Button("b_Qry_M").PerformClick();
+            alice.Lookup("WB1001");
             Assert.True(Pump(() => alice.Find("xtraTabPage_t6") != null));
             Assert.Equal(6, alice.Tabs.TabPages.Count);
             Assert.Null(alice.Find("xtraTabPage_t0"));
