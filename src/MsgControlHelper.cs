@@ -29,7 +29,7 @@ namespace MessageHelper
             get
             {
                 int id = -1;
-                _Msgs.ForEach(msg =>
+                lock (_Msgs) _Msgs.ForEach(msg =>
                 { if (!msg.isThird(UserIdName) && msg.ID > id && msg.M_Receiver == UserIdName) id = msg.ID; }
                 );
                 return id;
@@ -365,7 +365,7 @@ namespace MessageHelper
                     if (pager.Tag != null)
                     {
                         E_MessageInfo _m = pager.Tag as E_MessageInfo;
-                        if (_m != null) _Msgs.RemoveAll(_msg => _m.M_TopicID == _msg.M_TopicID);
+                        if (_m != null) lock (_Msgs) _Msgs.RemoveAll(_msg => _m.M_TopicID == _msg.M_TopicID);
                     }
                 }
             });
@@ -406,8 +406,12 @@ namespace MessageHelper
             if (null == nMsg) return;
             // Sorting first makes FindLast return the newest message this user received in the
             // current topic.
-            _Msgs.Sort(new MsgComparer());
-            E_MessageInfo msg = _Msgs.FindLast(en => { return en.M_TopicID.Equals(nMsg.M_TopicID) && en.M_Receiver == UserIdName; });
+            E_MessageInfo msg;
+            lock (_Msgs)
+            {
+                _Msgs.Sort(new MsgComparer());
+                msg = _Msgs.FindLast(en => { return en.M_TopicID.Equals(nMsg.M_TopicID) && en.M_Receiver == UserIdName; });
+            }
             // A read receipt is sent only when that newest received message is still unread, so
             // repeated clicks on a read conversation cause no server call.
             if (msg != null && msg.M_RcvState == 0)
@@ -416,7 +420,7 @@ namespace MessageHelper
                 {
                     FormInvoke(() =>
                     {
-                        _Msgs.ForEach(m =>
+                        lock (_Msgs) _Msgs.ForEach(m =>
                         {
                             if (m.M_TopicID.Equals(msg.M_TopicID) && m.M_Receiver == UserIdName)
                             {
@@ -437,6 +441,9 @@ namespace MessageHelper
         /// <param name="e"></param>
         private void richText_M_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
         {
+            // The tab control hands its keys here too; while the send area is disabled (an assist
+            // conversation), they send nothing.
+            if (!richText_M.Enabled) return;
             // Ctrl+V with an image or text is left to the RichTextBox's own paste. A file drop
             // list becomes one file message per existing path. Any other clipboard content is
             // swallowed.
@@ -478,7 +485,7 @@ namespace MessageHelper
                             string fileName = Path.GetFileName(filePath);
                             E_MessageInfo eMsg = func(fileName);
 
-                            _Msgs.Add(eMsg);
+                            lock (_Msgs) _Msgs.Add(eMsg);
                             NewMsgAction(eMsg, filePath);
                         }
                     }
@@ -495,7 +502,7 @@ namespace MessageHelper
                             string fileName = Path.GetFileName(filePath);
                             E_MessageInfo eMsg = func(fileName);
 
-                            _Msgs.Add(eMsg);
+                            lock (_Msgs) _Msgs.Add(eMsg);
                             NewMsgAction(eMsg, filePath);
                         }
                     }
@@ -740,7 +747,7 @@ namespace MessageHelper
         private void DoGetMsgsForThird()
         {
             if (ErrorStopAll) return;
-            _Msgs.Sort(new MsgComparer());
+            lock (_Msgs) _Msgs.Sort(new MsgComparer());
             try
             {
                 for (int i = 0; i < tabControl_M.TabPages.Count; i++)
@@ -754,7 +761,8 @@ namespace MessageHelper
                     // topic.
                     if (msg.isThird(UserIdName))
                     {
-                        E_MessageInfo last = _Msgs.FindLast(_m => { return _m.M_TopicID == msg.M_TopicID; });
+                        E_MessageInfo last;
+                        lock (_Msgs) last = _Msgs.FindLast(_m => { return _m.M_TopicID == msg.M_TopicID; });
                         RequestResult<List<E_MessageInfo>> rqst = this.RequestWeb<List<E_MessageInfo>>("GetNewMsgsJson"
                             , "M_TopicID=" + msg.M_TopicID + "&ID=" + (last == null ? 0 : last.ID) + "&M_RcvState=2", "");
                         if (rqst.isOk) AddMsgs(rqst.data);
@@ -772,7 +780,7 @@ namespace MessageHelper
         private void DoGetReadState()
         {
             if (ErrorStopAll) return;
-            _Msgs.Sort(new MsgComparer());
+            lock (_Msgs) _Msgs.Sort(new MsgComparer());
             List<E_MessageInfo> setList = new List<E_MessageInfo>();
 
             Action<string,Predicate<E_MessageInfo>> setReaded = (qryPara,match) =>
@@ -780,7 +788,8 @@ namespace MessageHelper
                     RequestResult<int> rqst = this.RequestWeb<int>("GetMsgsState", qryPara, "GET");
                     if (rqst != null && rqst.isOk)
                     {
-                        List<E_MessageInfo> lst = _Msgs.FindAll(match);
+                        List<E_MessageInfo> lst;
+                        lock (_Msgs) lst = _Msgs.FindAll(match);
                         // The server returns the highest read ID for the query. Every matching
                         // local message with an ID at or below it is marked read.
                         List<E_MessageInfo> lst2 = lst.FindAll(e => { return e.ID <= rqst.data;});
@@ -807,7 +816,8 @@ namespace MessageHelper
                     //是协助单
                     if (msg.isThird(UserIdName))
                     {
-                        E_MessageInfo m = _Msgs.FindLast(_m => _m.M_TopicID == msg.M_TopicID && _m.M_Sender == msg.M_Sender);
+                        E_MessageInfo m;
+                        lock (_Msgs) m = _Msgs.FindLast(_m => _m.M_TopicID == msg.M_TopicID && _m.M_Sender == msg.M_Sender);
                         if (m != null && m.M_RcvState != null && m.M_RcvState == 0)
                         {
                             // For assist topics, read state is queried for both directions. For
@@ -822,7 +832,8 @@ namespace MessageHelper
                     }
                     else if (UserIdName == msg.M_Sender)
                     {
-                        E_MessageInfo m = _Msgs.FindLast(match3 = e => { return msg.M_TopicID == e.M_TopicID && this.UserIdName == e.M_Sender; }
+                        E_MessageInfo m;
+                        lock (_Msgs) m = _Msgs.FindLast(match3 = e => { return msg.M_TopicID == e.M_TopicID && this.UserIdName == e.M_Sender; }
                                 );
                         if (m != null && m.M_RcvState != null && m.M_RcvState == 0)
                         {
@@ -975,7 +986,7 @@ namespace MessageHelper
                 // is sent in the background, and its failure is not reported.
                 panel_N.Controls.Remove(groupControl1);
                 groupControl1.Dispose();
-                this._Msgs.Remove(eMsg);
+                lock (_Msgs) this._Msgs.Remove(eMsg);
                 showUnreadTabText();
             };
             //
@@ -995,7 +1006,7 @@ namespace MessageHelper
                 //重新打印逻辑
                 if (this.ReDoByMsg != null) this.ReDoByMsg(eMsg);
                 
-                this._Msgs.Remove(eMsg);
+                lock (_Msgs) this._Msgs.Remove(eMsg);
             };
             panel_N.Controls.Add(groupControl1);
 
@@ -1015,7 +1026,7 @@ namespace MessageHelper
                 // Blocks ResetControlLocation while new messages are merged in. The layout is done
                 // once in the finally block, after the flag is cleared.
                 lock (this) { __Updating = true; }
-                list.ForEach(msg =>
+                lock (_Msgs) list.ForEach(msg =>
                 {
                     // Duplicates are found with E_MessageInfo.Equals, so a message the poll
                     // returns again is neither re-added nor shown again.
@@ -1026,7 +1037,7 @@ namespace MessageHelper
                         _Msgs.Add(msg);
                     }
                 });
-                _Msgs.Sort(new MsgComparer());
+                lock (_Msgs) _Msgs.Sort(new MsgComparer());
                 list2.Sort(new MsgComparer());
                 list2.ForEach((eMsg) =>
                 {
@@ -1056,14 +1067,17 @@ namespace MessageHelper
                                     }
                                     if (isfExist)
                                     {
-                                        Control ctr = FindMsgCtrol(eMsg, "pictureBox_P_");
-                                        if (ctr != null)
+                                        FormInvoke(() =>
                                         {
-                                            PictureBox picB = ctr as PictureBox;
-                                            Image img = Image.FromFile(fP);
-                                            picB.Image = img;
-                                            picB.SizeMode = PictureBoxSizeMode.Zoom;
-                                        }
+                                            Control ctr = FindMsgCtrol(eMsg, "pictureBox_P_");
+                                            if (ctr != null)
+                                            {
+                                                PictureBox picB = ctr as PictureBox;
+                                                Image img = Image.FromFile(fP);
+                                                picB.Image = img;
+                                                picB.SizeMode = PictureBoxSizeMode.Zoom;
+                                            }
+                                        });
                                     }
                                 }, true);
                             }
@@ -1099,7 +1113,8 @@ namespace MessageHelper
         private void showUnreadTabText()
         {
             string txt = "";
-            List<E_MessageInfo> notRds = _Msgs.FindAll(e => { return e.M_Receiver == UserIdName && e.M_RcvState != null && e.M_RcvState == 0; });
+            List<E_MessageInfo> notRds;
+            lock (_Msgs) notRds = _Msgs.FindAll(e => { return e.M_Receiver == UserIdName && e.M_RcvState != null && e.M_RcvState == 0; });
             if (notRds != null && notRds.Count > 0)
             {
                 txt += string.Format("我的消息- {0} 条未读", notRds.Count);
@@ -1152,10 +1167,14 @@ namespace MessageHelper
                     _eMsg.M_RcvDate = null;
                     // Clears the stored copy's M_TopicID2.
                     _eMsg.M_TopicID2 = "";
-                    // At most six tabs are kept. Adding a seventh removes the oldest one, which is
-                    // TabPages[0].
+                    // At most six tabs are kept. Adding a seventh removes and disposes the oldest
+                    // one, which is TabPages[0].
                     if (tabControl_M.TabPages.Count > 5)
+                    {
+                        XtraTabPage oldest = tabControl_M.TabPages[0];
                         tabControl_M.TabPages.RemoveAt(0);
+                        oldest.Dispose();
+                    }
                     xtraTabPage = new XtraTabPage();
                     xtraTabPage.AutoScroll = true;
                     xtraTabPage.Name = "xtraTabPage_" + _eMsg.M_TopicID;
@@ -1201,7 +1220,8 @@ namespace MessageHelper
             bool bAddTimer = true;
             string forma = "yy-MM-dd HH:mm";
             #region <判断有没有上一条记录>
-            List<E_MessageInfo> lst = this._Msgs.FindAll(m1 => { return msg.M_Type == m1.M_Type && msg.M_TopicID == m1.M_TopicID; });
+            List<E_MessageInfo> lst;
+            lock (_Msgs) lst = this._Msgs.FindAll(m1 => { return msg.M_Type == m1.M_Type && msg.M_TopicID == m1.M_TopicID; });
             lst.Sort(new MsgComparer());
             // The time label is left out when the previous message in the topic falls in the same
             // minute (date, hour and minute). The date part is dropped when both fall on the same
@@ -1399,6 +1419,8 @@ namespace MessageHelper
 
                 SizeF sizeF = g.MeasureString(ctr.Text, ctr.Font,
                     new Size(maxW, 500), format, out charactersFitted, out linesFited);
+                format.Dispose();
+                g.Dispose();
 
                 // The measured height is replaced by 11px per fitted line plus 5. Example: 3 lines
                 // give 38px. The 500px measuring box limits how many lines are counted.
@@ -1409,7 +1431,8 @@ namespace MessageHelper
             if (pager == null || pager.Tag == null) return;
             E_MessageInfo msg = pager.Tag as E_MessageInfo;
             if (null == msg) return;
-            List<E_MessageInfo> lst = this._Msgs.FindAll(m => { return m.M_TopicID == msg.M_TopicID; });
+            List<E_MessageInfo> lst;
+            lock (_Msgs) lst = this._Msgs.FindAll(m => { return m.M_TopicID == msg.M_TopicID; });
             if (lst == null || lst.Count < 1) return;
             lst.Sort(new MsgComparer());
             bool no = null == tgtMsg;
@@ -1652,7 +1675,7 @@ namespace MessageHelper
         {
             RequestResult<List<E_MessageInfo>> rqst
                 = this.RequestWeb<List<E_MessageInfo>>("GetMsgsJson", "M_Type=M&ParentKey="+wbNo, "GET");
-            if (rqst.isOk)
+            if (rqst != null && rqst.isOk)
             {
                 AddMsgs(rqst.data);
             }
@@ -1730,7 +1753,7 @@ namespace MessageHelper
                 _e.M_Date = DateTime.Now;
                 _e.M_TopicID2 = Guid.NewGuid().ToString();
                 if (null == tgtMsg) tgtMsg = _e.Copy();
-                _Msgs.Add(_e);
+                lock (_Msgs) _Msgs.Add(_e);
                 NewMsgAction(_e);
             };
             StringBuilder sb = new StringBuilder();
@@ -1748,7 +1771,7 @@ namespace MessageHelper
                     case RichTextBoxSelectionTypes.Object:
                         if (sb.Length > 0)
                         {
-                            action(eMsg, sb.ToString());
+                            action(eMsg.Copy(), sb.ToString());
                             sb = new StringBuilder();
                         }
 
@@ -1762,7 +1785,7 @@ namespace MessageHelper
                             _e.M_ContentType = "P";
                             _e.M_Content = "temp.bmp";
                             _e.M_TopicID2 = Guid.NewGuid().ToString();
-                            _Msgs.Add(_e);
+                            lock (_Msgs) _Msgs.Add(_e);
                             if (null == tgtMsg) tgtMsg = _e.Copy();
                             NewMsgAction(_e, img);
                             Clipboard.Clear();
@@ -1836,7 +1859,7 @@ namespace MessageHelper
         private void NewMsgAction(string wbNo)
         {
             RequestResult<string> rqst2 = this.RequestWeb<string>("GetUserByWb", "wbNo=" + wbNo, "");
-            if (!rqst2.isOk)
+            if (rqst2 == null || !rqst2.isOk)
             {
                 MessageBox.Show("运单号填写错误。");
                 return;
@@ -2065,18 +2088,18 @@ namespace MessageHelper
                 ms.Close();
             }
 
-            using (Stream postStream = request.GetRequestStream())
-            {
-                postStream.Write(itemBoundaryBytes, 0, itemBoundaryBytes.Length);
-                postStream.Write(formdataBytes, 0, formdataBytes.Length);
-                postStream.Write(buffer, 0, buffer.Length);
-                postStream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
-                postStream.Close();
-            }
-
             string content = "";
             try
             {
+                using (Stream postStream = request.GetRequestStream())
+                {
+                    postStream.Write(itemBoundaryBytes, 0, itemBoundaryBytes.Length);
+                    postStream.Write(formdataBytes, 0, formdataBytes.Length);
+                    postStream.Write(buffer, 0, buffer.Length);
+                    postStream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
+                    postStream.Close();
+                }
+
                 log("request.GetResponse() start");
                 using (WebResponse response = request.GetResponse())
                 {

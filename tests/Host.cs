@@ -157,13 +157,28 @@ namespace MessageHelper.Tests
             }
         }
 
-        public static MsgServer.MsgServer StartServer()
+        private static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            MsgServer.MsgServer server = new MsgServer.MsgServer(port, new Dictionary<string, string> { { "WB1001", "alice" } });
+            return port;
+        }
+        /// <summary>A server that answers every request with an empty body; returns its URL.</summary>
+        public static string StartEmptyServer()
+        {
+            HttpListener l = new HttpListener();
+            string url = "http://127.0.0.1:" + FreePort() + "/BaseRecorder/MessageInfo/";
+            l.Prefixes.Add(url);
+            l.Start();
+            new Thread(() => { while (true) l.GetContext().Response.Close(); }) { IsBackground = true }.Start();
+            return url;
+        }
+
+        public static MsgServer.MsgServer StartServer()
+        {
+            MsgServer.MsgServer server = new MsgServer.MsgServer(FreePort(), new Dictionary<string, string> { { "WB1001", "alice" } });
             server.Start();
             // One request before the helpers' concurrent ones: Mono's first requests to a new
             // service point, made at once from several threads, may never connect.

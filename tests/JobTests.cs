@@ -19,9 +19,9 @@ namespace MessageHelper.Tests
         private readonly List<Host> hosts = new List<Host>();
         private readonly DateTime now = DateTime.Now;
 
-        private Host Open(string user, bool begin = true)
+        private Host Open(string user, bool begin = true, string url = null)
         {
-            Host h = new Host(server.Url, user);
+            Host h = new Host(url ?? server.Url, user);
             hosts.Add(h);
             if (begin) h.Helper.BeginMsg();
             return h;
@@ -135,6 +135,10 @@ namespace MessageHelper.Tests
             Assert.Equal("WB1001", bob.Tabs.SelectedTabPage.Text);
             Assert.StartsWith("alice(", bob.Find("gc_SendMsg").Text);
             Assert.True(bob.Button("btn_SendMsg").Enabled);
+
+            Host empty = Open("bob", false, StartEmptyServer());
+            empty.Find("t_Qry_M").Text = "WB1001";
+            Assert.Equal("运单号填写错误。", OnModal(() => empty.NewButton.PerformClick()));
         }
 
         [Fact]
@@ -253,6 +257,8 @@ namespace MessageHelper.Tests
         {
             Post(server, Msg("M", "bob", "alice", "t1", "WB1001", now));
             Host carol = Open("carol");
+            carol.StartConversation("WB1001");
+            carol.Find("richText_M").Text = "not sent";
             carol.Lookup("WB1001");
             Assert.True(Pump(() => carol.Named("textBox_Content_L").Count == 1 && !carol.Button("btn_SendMsg").Enabled));
             Assert.False(carol.Find("richText_M").Enabled);
@@ -260,6 +266,9 @@ namespace MessageHelper.Tests
 
             Post(server, Msg("M", "alice", "bob", "t1", "WB1001", now.AddSeconds(1), "later"));
             Assert.True(Pump(() => carol.Named("textBox_Content_L").Count == 2));
+            Raise(carol.Tabs, "OnKeyDown", new KeyEventArgs(Keys.Return));
+            Pump(() => false, 1000);
+            Assert.Equal(2, Query(server, "M_Type=M").Count);
         }
 
         [Fact]
