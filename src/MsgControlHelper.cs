@@ -655,7 +655,7 @@ namespace MessageHelper
         {
             if (null == Log) return;
 
-            string msg = "[MsgControlHelper] " + o.ToString();
+            string msg = "[MsgControlHelper] " + o;
 
             Log(msg);
         }
@@ -810,7 +810,6 @@ namespace MessageHelper
                 {
                     XtraTabPage pager = this.tabControl_M.TabPages[i];
                     if (pager.Tag == null) continue;
-                    Predicate<E_MessageInfo> match=null, match2=null, match3=null, match4=null, match5=null;
                     E_MessageInfo msg = pager.Tag as E_MessageInfo;
                     if (msg == null) continue;
                     //是协助单
@@ -823,22 +822,22 @@ namespace MessageHelper
                             // For assist topics, read state is queried for both directions. For
                             // the user's own topics, only messages the user sent are checked.
                             setReaded("M_TopicID=" + msg.M_TopicID + "&M_RcvState=1&M_Sender=" + msg.M_Sender
-                                , match = (_m2) => { return msg.M_TopicID == _m2.M_TopicID && _m2.ID != 0 && _m2.M_Sender == msg.M_Sender && _m2.M_RcvState == 0; }
+                                , (_m2) => { return msg.M_TopicID == _m2.M_TopicID && _m2.ID != 0 && _m2.M_Sender == msg.M_Sender && _m2.M_RcvState == 0; }
                                 );
                             setReaded("M_TopicID=" + msg.M_TopicID + "&M_RcvState=1&M_Sender=" + msg.M_Receiver
-                                , match2 = (_m3) => { return msg.M_TopicID == _m3.M_TopicID && _m3.ID != 0 && _m3.M_Sender == msg.M_Receiver && _m3.M_RcvState == 0; }
+                                , (_m3) => { return msg.M_TopicID == _m3.M_TopicID && _m3.ID != 0 && _m3.M_Sender == msg.M_Receiver && _m3.M_RcvState == 0; }
                                 );
                         }
                     }
                     else if (UserIdName == msg.M_Sender)
                     {
                         E_MessageInfo m;
-                        lock (_Msgs) m = _Msgs.FindLast(match3 = e => { return msg.M_TopicID == e.M_TopicID && this.UserIdName == e.M_Sender; }
+                        lock (_Msgs) m = _Msgs.FindLast(e => { return msg.M_TopicID == e.M_TopicID && this.UserIdName == e.M_Sender; }
                                 );
                         if (m != null && m.M_RcvState != null && m.M_RcvState == 0)
                         {
                             setReaded("M_TopicID=" + msg.M_TopicID + "&M_RcvState=1&M_Sender=" + UserIdName
-                                , match5 = (m1) => { return msg.M_TopicID == m1.M_TopicID && m1.ID != 0 && m1.M_Sender == UserIdName && m1.M_RcvState == 0; }
+                                , (m1) => { return msg.M_TopicID == m1.M_TopicID && m1.ID != 0 && m1.M_Sender == UserIdName && m1.M_RcvState == 0; }
                                 );
                         }
                     }
@@ -924,8 +923,7 @@ namespace MessageHelper
             try
             {
                 if (ErrorStopAll) return;
-                RequestResult<string> rqst
-                    = this.RequestWeb<string>("ReadReceipt", "M_Receiver=" + UserIdName + "&ID=" + eMsg.ID.ToString()
+                this.RequestWeb<string>("ReadReceipt", "M_Receiver=" + UserIdName + "&ID=" + eMsg.ID.ToString()
                         + "&M_Type=" + eMsg.M_Type + "&M_TopicID=" + eMsg.M_TopicID, "");
             }
             catch (Exception ex)
@@ -1041,49 +1039,45 @@ namespace MessageHelper
                 list2.Sort(new MsgComparer());
                 list2.ForEach((eMsg) =>
                 {
-                    Action action = () =>
+                    // N, NI and NF are notices shown in the upper panel, and M is a
+                    // conversation message. Other types are stored but never shown.
+                    if ("NI".Equals(eMsg.M_Type) || "NF".Equals(eMsg.M_Type) || "N".Equals(eMsg.M_Type))
                     {
-                        // N, NI and NF are notices shown in the upper panel, and M is a
-                        // conversation message. Other types are stored but never shown.
-                        if ("NI".Equals(eMsg.M_Type) || "NF".Equals(eMsg.M_Type) || "N".Equals(eMsg.M_Type))
+                        FormInvoke(AddNotifyControl, eMsg);
+                    }
+                    else if ("M".Equals(eMsg.M_Type))
+                    {
+                        FormInvoke(AddMessageControl, eMsg);
+                        if ("P" == eMsg.M_ContentType)
                         {
-                            FormInvoke(AddNotifyControl, eMsg);
-                        }
-                        else if ("M".Equals(eMsg.M_Type))
-                        {
-                            FormInvoke(AddMessageControl, eMsg);
-                            if ("P" == eMsg.M_ContentType)
+                            InputActionToPool(() =>
                             {
-                                InputActionToPool(() =>
+                                string fP = TempPath + eMsg.GetSavePath();
+                                // Only files whose resolved path stays under TempPath are read
+                                // or written. GetSavePath comes from message data.
+                                if (!IsUnderTempPath(fP)) return;
+                                bool isfExist = true;
+                                if (!File.Exists(fP))
                                 {
-                                    string fP = TempPath + eMsg.GetSavePath();
-                                    // Only files whose resolved path stays under TempPath are read
-                                    // or written. GetSavePath comes from message data.
-                                    if (!IsUnderTempPath(fP)) return;
-                                    bool isfExist = true;
-                                    if (!File.Exists(fP))
+                                    isfExist = this.DownloadOnly(eMsg, "");
+                                }
+                                if (isfExist)
+                                {
+                                    FormInvoke(() =>
                                     {
-                                        isfExist = this.DownloadOnly(eMsg, "");
-                                    }
-                                    if (isfExist)
-                                    {
-                                        FormInvoke(() =>
+                                        Control ctr = FindMsgCtrol(eMsg, "pictureBox_P_");
+                                        if (ctr != null)
                                         {
-                                            Control ctr = FindMsgCtrol(eMsg, "pictureBox_P_");
-                                            if (ctr != null)
-                                            {
-                                                PictureBox picB = ctr as PictureBox;
-                                                Image img = Image.FromFile(fP);
-                                                picB.Image = img;
-                                                picB.SizeMode = PictureBoxSizeMode.Zoom;
-                                            }
-                                        });
-                                    }
-                                }, true);
-                            }
+                                            PictureBox picB = ctr as PictureBox;
+                                            Image img = Image.FromFile(fP);
+                                            picB.Image = img;
+                                            picB.SizeMode = PictureBoxSizeMode.Zoom;
+                                        }
+                                    });
+                                }
+                            }, true);
                         }
-                    };
-                    action();
+                    }
                 });
                 if (list2.Count > 0)
                 {
@@ -1121,7 +1115,7 @@ namespace MessageHelper
             }
             else
             {
-                txt += string.Format("我的消息- 0 条未读", 0);
+                txt += "我的消息- 0 条未读";
             }
             if (txt != this.dockP.TabText)
             {
@@ -1531,7 +1525,7 @@ namespace MessageHelper
             // is shown.
             if (lastTop > pager.ClientSize.Height)
             {
-                pager.AutoScrollPosition = new Point(0, lastTop - ((XtraTabPage)pager).ClientSize.Height + 0);
+                pager.AutoScrollPosition = new Point(0, lastTop - pager.ClientSize.Height);
             }
         }
 
@@ -1748,7 +1742,7 @@ namespace MessageHelper
                 if (_sb == null || _sb.Length < 1) return;
                 _e.M_RcvState = 0;
                 _e.M_RcvDate = null;
-                _e.M_Content = _sb.ToString();
+                _e.M_Content = _sb;
                 _e.M_ContentType = "T";
                 _e.M_Date = DateTime.Now;
                 _e.M_TopicID2 = Guid.NewGuid().ToString();
