@@ -91,7 +91,7 @@ namespace MessageHelper
             
             SplitterControl _sp = new SplitterControl();
             SimpleButton btn_SendMsg = new SimpleButton();
-            SimpleButton btn_SendMsg2 = new SimpleButton();
+            SimpleButton btn_Close = new SimpleButton();
             ControlContainer _ControlContainer = null;
             #endregion
             
@@ -317,7 +317,7 @@ namespace MessageHelper
             //
             #region
             gc_SendMsg.Controls.Add(btn_SendMsg);
-            gc_SendMsg.Controls.Add(btn_SendMsg2);
+            gc_SendMsg.Controls.Add(btn_Close);
             this.gc_SendMsg.Controls.Add(richText_M);
             gc_SendMsg.Dock = System.Windows.Forms.DockStyle.Bottom;
             gc_SendMsg.Name = "gc_SendMsg";
@@ -344,11 +344,11 @@ namespace MessageHelper
                 }
             });
 
-            btn_SendMsg2.Location = new System.Drawing.Point(180, 110);
-            btn_SendMsg2.Name = "btn_Close";
-            btn_SendMsg2.Size = new System.Drawing.Size(60, 23);
-            btn_SendMsg2.Text = "关闭";
-            btn_SendMsg2.Click += new System.EventHandler((object o, EventArgs e) =>
+            btn_Close.Location = new System.Drawing.Point(180, 110);
+            btn_Close.Name = "btn_Close";
+            btn_Close.Size = new System.Drawing.Size(60, 23);
+            btn_Close.Text = "关闭";
+            btn_Close.Click += new System.EventHandler((object o, EventArgs e) =>
             {
                 DoReadReceipt(null, null);
                 XtraTabPage pager = this.tabControl_M.SelectedTabPage;
@@ -464,7 +464,7 @@ namespace MessageHelper
                     e.Handled = true;
                     StringCollection data = Clipboard.GetFileDropList();
                     E_MessageInfo tgtMsg = null;
-                    Func<string, E_MessageInfo> func = (name) =>
+                    Func<string, E_MessageInfo> newFileMsg = (name) =>
                     {
                         // Each file message is a copy of the current tab's message with a new
                         // M_TopicID2, so its controls get unique names.
@@ -483,7 +483,7 @@ namespace MessageHelper
                         {
                             if (!System.IO.File.Exists(filePath)) continue;
                             string fileName = Path.GetFileName(filePath);
-                            E_MessageInfo eMsg = func(fileName);
+                            E_MessageInfo eMsg = newFileMsg(fileName);
 
                             lock (_Msgs) _Msgs.Add(eMsg);
                             NewMsgAction(eMsg, filePath);
@@ -500,7 +500,7 @@ namespace MessageHelper
                             if (!System.IO.File.Exists(filePath)) { e.Handled = true; return; }
 
                             string fileName = Path.GetFileName(filePath);
-                            E_MessageInfo eMsg = func(fileName);
+                            E_MessageInfo eMsg = newFileMsg(fileName);
 
                             lock (_Msgs) _Msgs.Add(eMsg);
                             NewMsgAction(eMsg, filePath);
@@ -651,11 +651,11 @@ namespace MessageHelper
         #endregion
         #region <日志>
 
-        private void log(string o)
+        private void log(string text)
         {
             if (null == Log) return;
 
-            string msg = "[MsgControlHelper] " + o;
+            string msg = "[MsgControlHelper] " + text;
 
             Log(msg);
         }
@@ -1409,16 +1409,16 @@ namespace MessageHelper
                 g.PageUnit = GraphicsUnit.Display;
 
                 StringFormat format = new StringFormat(StringFormatFlags.DisplayFormatControl);
-                int charactersFitted, linesFited;
+                int charactersFitted, linesFitted;
 
                 SizeF sizeF = g.MeasureString(ctr.Text, ctr.Font,
-                    new Size(maxW, 500), format, out charactersFitted, out linesFited);
+                    new Size(maxW, 500), format, out charactersFitted, out linesFitted);
                 format.Dispose();
                 g.Dispose();
 
                 // The measured height is replaced by 11px per fitted line plus 5. Example: 3 lines
                 // give 38px. The 500px measuring box limits how many lines are counted.
-                sizeF.Height = linesFited * 11 + 5;
+                sizeF.Height = linesFitted * 11 + 5;
 
                 return sizeF.ToSize();
             };
@@ -1429,7 +1429,7 @@ namespace MessageHelper
             lock (_Msgs) lst = this._Msgs.FindAll(m => { return m.M_TopicID == msg.M_TopicID; });
             if (lst == null || lst.Count < 1) return;
             lst.Sort(new MsgComparer());
-            bool no = null == tgtMsg;
+            bool reached = null == tgtMsg;
 
             lock (this)
             {
@@ -1449,13 +1449,13 @@ namespace MessageHelper
                 for (int i = 0; i < lst.Count; i++)
                 {
                     E_MessageInfo tmpMsg = lst[i];
-                    if (!no)
+                    if (!reached)
                     {
-                        // Once the target message is reached, "no" stays true, so every later
+                        // From the target message on, "reached" stays true, so every later
                         // message is laid out as well.
-                        no = tmpMsg.Equals(tgtMsg);
+                        reached = tmpMsg.Equals(tgtMsg);
                     }
-                    if (!no) continue;
+                    if (!reached) continue;
 
                     foreach (string locName in locNames)
                     {
@@ -1479,7 +1479,7 @@ namespace MessageHelper
                         // ss[2] begins with the alignment letter. Examples: "label_Name_R_user…"
                         // gives "R", and "label_Time_C…" gives "C". The Length < 2 check does not
                         // cover a name with exactly two parts.
-                        string ss2 = ss[2].Substring(0, 1);
+                        string align = ss[2].Substring(0, 1);
                         if (ss[1] == "Name" || ss[1] == "Time") lastTop += 5;
                         else if (ss[1] == "Content")
                         {
@@ -1502,7 +1502,7 @@ namespace MessageHelper
                                 else pb.Size = imgS;
                             }
                         }
-                        Point pt = locFun(ss2, ctr.Width);
+                        Point pt = locFun(align, ctr.Width);
                         ctr.Location = pt;
                         lastTop += ctr.Height + 2;
                     }
@@ -1737,12 +1737,12 @@ namespace MessageHelper
         private void SendMsgClick()
         {
             E_MessageInfo tgtMsg = null;
-            Action<E_MessageInfo, string> action = (_e, _sb) =>
+            Action<E_MessageInfo, string> sendText = (_e, _text) =>
             {
-                if (_sb == null || _sb.Length < 1) return;
+                if (_text == null || _text.Length < 1) return;
                 _e.M_RcvState = 0;
                 _e.M_RcvDate = null;
-                _e.M_Content = _sb;
+                _e.M_Content = _text;
                 _e.M_ContentType = "T";
                 _e.M_Date = DateTime.Now;
                 _e.M_TopicID2 = Guid.NewGuid().ToString();
@@ -1765,7 +1765,7 @@ namespace MessageHelper
                     case RichTextBoxSelectionTypes.Object:
                         if (sb.Length > 0)
                         {
-                            action(eMsg.Copy(), sb.ToString());
+                            sendText(eMsg.Copy(), sb.ToString());
                             sb = new StringBuilder();
                         }
 
@@ -1789,7 +1789,7 @@ namespace MessageHelper
                         sb.Append(richText_M.SelectedText);
                         if (sb.Length > 200)
                         {
-                            action(eMsg.Copy(), sb.ToString());
+                            sendText(eMsg.Copy(), sb.ToString());
                             sb = new StringBuilder();
                         }
                         break;
@@ -1797,8 +1797,8 @@ namespace MessageHelper
                         break;
                 }
             }
-            // Sends the remaining text. The action ignores an empty string.
-            action(eMsg.Copy(), sb.ToString());
+            // Sends the remaining text. sendText ignores an empty string.
+            sendText(eMsg.Copy(), sb.ToString());
             richText_M.Clear();
             // Lays out the tab from the first new message.
             ResetControlLocation(tabControl_M.SelectedTabPage, tgtMsg);
@@ -1852,8 +1852,8 @@ namespace MessageHelper
         }
         private void NewMsgAction(string wbNo)
         {
-            RequestResult<string> rqst2 = this.RequestWeb<string>("GetUserByWb", "wbNo=" + wbNo, "");
-            if (rqst2 == null || !rqst2.isOk)
+            RequestResult<string> rqst = this.RequestWeb<string>("GetUserByWb", "wbNo=" + wbNo, "");
+            if (rqst == null || !rqst.isOk)
             {
                 MessageBox.Show("运单号填写错误。");
                 return;
@@ -1866,7 +1866,7 @@ namespace MessageHelper
             msg.M_TopicID = Guid.NewGuid().ToString();
             msg.M_Date = DateTime.Now;
             msg.M_Sender = UserIdName;
-            msg.M_Receiver = rqst2.data;
+            msg.M_Receiver = rqst.data;
             msg.M_TopicID2 = Guid.NewGuid().ToString();
             
             FormInvoke(() =>
