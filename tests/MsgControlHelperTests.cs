@@ -12,8 +12,8 @@ using static MessageHelper.Tests.Host;
 
 namespace MessageHelper.Tests
 {
-    /// <summary>One test a job of JOBS.md, each against a fresh message server stand-in.</summary>
-    public class JobTests : IDisposable
+    /// <summary>One test a use of the helper, each against a fresh message server stand-in.</summary>
+    public class MsgControlHelperTests : IDisposable
     {
         private readonly MsgServer.MsgServer server = StartServer();
         private readonly List<Host> hosts = new List<Host>();
